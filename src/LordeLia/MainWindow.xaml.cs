@@ -10,6 +10,7 @@ using Windows.Networking.Connectivity;
 
 namespace LordeLia;
 
+[WinRT.WinRTExposedType(typeof(WinRT.JalvitiaVtableClasses.LordeLia_MainWindowWinRTTypeDetails))]
 public sealed partial class MainWindow : Window
 {
     private const string SplashIconPathData = "M350 100H650V350H900V650H650V900H350V650H100V350H350Z";

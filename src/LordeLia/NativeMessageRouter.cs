@@ -171,6 +171,13 @@ internal sealed class NativeMessageRouter
                 case "smartCardEndSession":
                     await HandleSmartCardEndSessionAsync(root);
                     break;
+                case "getNativeVesion":
+                    await SendAsync(new
+                    {
+                        type = "getNativeVesion",
+                        version = typeof(NativeMessageRouter).Assembly.GetName().Version?.ToString(),
+                    });
+                    break;
                 case "externalWeb":
                     // Only accepted from the app's own origin.
                     if (_externalWeb is { } externalWeb

@@ -50,10 +50,10 @@ internal static partial class WindowsUsbDescriptor
         // Example: vendor 1 and product 162 give "USB 0001:00A2".
         var product = FirstText(friendlyName, description) ?? $"USB {vendorId:X4}:{productId:X4}";
         return new UsbDeviceObservation(
-            InstanceId: instanceId,
+            DeviceId: instanceId,
             VendorId: vendorId,
             ProductId: productId,
-            Product: product,
+            Name: product,
             Manufacturer: FirstText(manufacturer) ?? "",
             DeviceClass: interfaces.Count != 0 ? interfaces[0].Class : null,
             Interfaces: interfaces);

@@ -177,12 +177,10 @@ public static class BluetoothPrinter
         foreach (var device in devices)
         {
             var advertisesPrinterService = AdvertisesPrinterService(device.ServiceUuids);
-            // The fallback name is also fed to the name regex, where its "printer" matches. So an
-            // unnamed device shows as "Bluetooth printer" but is kept only if it advertises a hint
-            // UUID, because the fallback name matches the regex's "Printer" alternative. Wait: the
-            // fallback does match, so an unnamed device is kept even without a hint UUID.
+            // Only the device's own name is matched against the name regex. An unnamed device
+            // shows as "Bluetooth printer" but is kept only if it advertises a hint UUID.
             var displayName = !string.IsNullOrWhiteSpace(device.Name) ? device.Name : "Bluetooth printer";
-            if (!advertisesPrinterService && PRINTER_NAME_HINT_REGEX.IsMatch(displayName))
+            if (!advertisesPrinterService && PRINTER_NAME_HINT_REGEX.IsMatch(device.Name ?? ""))
             {
                 advertisesPrinterService = true;
             }

@@ -6,7 +6,7 @@ internal class AutoInitialize
     /// Runs once when the module loads, before any other code in it, so the Windows App SDK is
     /// ready before the first WinRT call.
     /// </summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
+    [global::System.Runtime.CompilerServices.ModuleInitializer]
     internal static void InitializeWindowsAppSDK()
     {
         Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
