@@ -53,8 +53,8 @@ namespace LordeLia
         pendingNotificationPathState,
         new NativeBridgeOptions(
           AppConfig.SupportsAppNotifications,
-          "",
-          "",
+          AppConfig.WnsAzureAppId,
+          AppConfig.WnsAzureObjectId,
           NativeBridgeOptions.DefaultPushEnvironment,
           _appOrigin),
         _externalWeb);
