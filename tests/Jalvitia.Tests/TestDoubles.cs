@@ -23,8 +23,8 @@ internal sealed class RecordingScriptHost : IScriptHost
             {
                 return Scripts.Select(script =>
                 {
-                    var start = script.LastIndexOf("onReceiveMessage(", StringComparison.Ordinal) + "onReceiveMessage(".Length;
-                    return JsonNode.Parse(script[start..script.LastIndexOf("); } }", StringComparison.Ordinal)])!;
+                    var start = script.IndexOf("onReceiveMessage(", StringComparison.Ordinal) + "onReceiveMessage(".Length;
+                    return JsonNode.Parse(script[start..script.IndexOf("); } } catch", StringComparison.Ordinal)])!;
                 }).ToList();
             }
         }
