@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using LordeLia.Devices;
-using Xunit;
 
 namespace LordeLia.Tests;
 

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Sockets;
 using LordeLia.Native;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Xunit;
 using static LordeLia.Native.BluetoothPrinter;
 
 namespace LordeLia.Tests;
@@ -56,7 +55,7 @@ public class PrintingTests
     {
         int? port = null;
         _services.PrintTcp = (_, p, _) => { port = p; return Task.CompletedTask; };
-        await Print("""{"connection":"ethernet_wifi","ip":"192.0.2.7"}""");
+        await Print("""{"connection":"ethernet_wifi","ip":"127.0.0.1"}""");
         Assert.Equal(9100, port);
     }
 

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using LordeLia.Native;
-using Xunit;
 
 namespace LordeLia.Tests;
 
@@ -116,13 +115,7 @@ public class SmartCardTests
         Assert.Single(_page.Scripts);
     }
 
-    // RecordingScriptHost.Messages cuts at the last "); } }", which the delivery script's own
-    // catch block also contains, so the JSON is cut out by the script's fixed prefix and suffix.
-    private List<string> Posted()
-    {
-        var ends = NativeMessageRouter.BuildDeliveryScript("\0").Split('\0');
-        lock (_page.Scripts) return _page.Scripts.Select(script => script[ends[0].Length..^ends[1].Length]).ToList();
-    }
+    private List<string> Posted() => _page.Messages.Select(message => message.ToJsonString()).ToList();
 
     private JsonNode Last() => JsonNode.Parse(Posted()[^1])!;
 
