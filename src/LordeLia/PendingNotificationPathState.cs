@@ -12,7 +12,7 @@ internal sealed record QueuedNotificationPathActivation(string Path);
 internal sealed class PendingNotificationPathState
 {
     private readonly object _gate = new();
-    private readonly Queue<QueuedNotificationPathActivation> _activations = new();
+    private QueuedNotificationPathActivation? _activation;
     private string? _path;
 
     /// <summary>
@@ -29,19 +29,20 @@ internal sealed class PendingNotificationPathState
 
     public void Enqueue(QueuedNotificationPathActivation activation)
     {
-        lock (_gate) _activations.Enqueue(activation);
+        lock (_gate) _activation = activation;
     }
 
     /// <summary>
     /// Takes what is waiting: the latest toast activation wins over the launch path, because the
-    /// user clicked it after the app was started. Everything else waiting is dropped.
+    /// user clicked it after the app was started. Only the latest activation is kept, since the
+    /// web view opens one page.
     /// </summary>
     public string? Take()
     {
         lock (_gate)
         {
-            var path = _activations.LastOrDefault()?.Path ?? _path;
-            _activations.Clear();
+            var path = _activation?.Path ?? _path;
+            _activation = null;
             _path = null;
             return path;
         }
@@ -51,7 +52,7 @@ internal sealed class PendingNotificationPathState
     {
         lock (_gate)
         {
-            _activations.Clear();
+            _activation = null;
             _path = null;
         }
     }
