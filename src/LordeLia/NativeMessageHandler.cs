@@ -156,7 +156,16 @@ namespace LordeLia
       CoreWebView2 sender,
       CoreWebView2WebMessageReceivedEventArgs args)
     {
-      var raw = args.TryGetWebMessageAsString();
+      string raw;
+      try
+      {
+        raw = args.TryGetWebMessageAsString();
+      }
+      catch (ArgumentException)
+      {
+        // The bridge posts JSON strings; a message posted as any other JavaScript type is dropped.
+        return;
+      }
       // The device session gets the first look at each message; only messages it does not claim
       // reach the general router.
       if (

@@ -116,6 +116,11 @@ internal sealed class NativeMessageRouter
 
     public async Task HandleMessageAsync(string raw, string? sourceUrl = null)
     {
+        // Printers, smart cards and push serve the app's own pages only; a message posted by a page
+        // from any other origin is dropped unanswered.
+        if (!ExternalWebSession.SameOrigin(_options.AppOrigin, sourceUrl ?? string.Empty))
+            return;
+
         try
         {
             using var document = JsonDocument.Parse(raw);

@@ -35,7 +35,7 @@ public class NotificationTests
         var services = new FakeNativeServices();
         Assert.True(_state.TrySetPath("/inbox"));
         await TestRouter.Create(new RecordingScriptHost(), services, state: _state)
-            .HandleMessageAsync("""{"type":"clearPushNotifications"}""");
+            .HandleMessageAsync("""{"type":"clearPushNotifications"}""", TestRouter.AppOrigin + "/");
         _navigator.Start(AppUrl);
         Assert.Equal([AppUrl], _navigations);
         Assert.Equal(["toasts:clear"], services.Calls);

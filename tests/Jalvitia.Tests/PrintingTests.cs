@@ -24,7 +24,7 @@ public class PrintingTests
         _services.BluetoothPrinters = () => EnumerateBluetoothPrintersForPickerAsync(_radio);
     }
 
-    Task Send(string json) => TestRouter.Create(_host, _services, _usb).HandleMessageAsync(json);
+    Task Send(string json) => TestRouter.Create(_host, _services, _usb).HandleMessageAsync(json, TestRouter.AppOrigin + "/");
     Task Print(string printer, string bytes = "[1,2,3]") => Send($$"""{"type":"print","bytes":{{bytes}},"printer":{{printer}}}""");
     static string Numbers(byte[] bytes) => "[" + string.Join(",", bytes) + "]";
     string? Error => (string?)_host.Messages.Single()["error"];

@@ -7,10 +7,10 @@ public class RouterTests
     private readonly RecordingScriptHost _host = new();
     private readonly FakeNativeServices _services = new();
 
-    private async Task<List<JsonNode>> SendAsync(string json, bool supportsAppNotifications = true)
+    private async Task<List<JsonNode>> SendAsync(string json, bool supportsAppNotifications = true, string source = TestRouter.AppOrigin + "/")
     {
         var router = TestRouter.Create(_host, _services, supportsAppNotifications: supportsAppNotifications);
-        await router.HandleMessageAsync(json, TestRouter.AppOrigin + "/");
+        await router.HandleMessageAsync(json, source);
         return _host.Messages;
     }
 
@@ -30,6 +30,16 @@ public class RouterTests
         Assert.Equal("r1", (string?)reply["requestId"]);
         Assert.Equal(status, (string?)reply["status"]);
         Assert.Equal(call, string.Join(",", _services.Calls));
+    }
+
+    [Fact]
+    public async Task PrintAndCardMessagesFromAnotherOriginAreDropped()
+    {
+        _services.PrintTcp = (_, _, _) => { _services.Calls.Add("tcp"); return Task.CompletedTask; };
+        _services.SmartCard = _ => { _services.Calls.Add("card"); throw new InvalidOperationException("No smart card reader"); };
+        await SendAsync("""{"type":"print","bytes":[1],"printer":{"connection":"ETHERNET_WIFI","ip":"127.0.0.1"}}""", source: "https://other.example/");
+        Assert.Empty(await SendAsync("""{"type":"smartCardBeginSession","requestId":1}""", source: "https://other.example/"));
+        Assert.Empty(_services.Calls);
     }
 
     [Fact]

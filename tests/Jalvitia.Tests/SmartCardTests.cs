@@ -14,17 +14,17 @@ public class SmartCardTests
     {
         FakeCard? card = null;
         var router = TestRouter.Create(_page, new FakeNativeServices { SmartCard = reader => card = new FakeCard(reader) });
-        await router.HandleMessageAsync("""{"type":"smartCardBeginSession","requestId":1,"readerName":"Reader A"}""");
+        await router.HandleMessageAsync("""{"type":"smartCardBeginSession","requestId":1,"readerName":"Reader A"}""", AppPage);
         var started = Last();
         Assert.Equal("smartCardSessionStarted", (string?)started["type"]);
         Assert.Equal("Reader A", (string?)started["readerName"]);
         var id = (string)started["sessionId"]!;
 
-        await router.HandleMessageAsync($$"""{"type":"smartCardTransmit","requestId":2,"sessionId":"{{id}}","apdu":[0,164,4,0]}""");
+        await router.HandleMessageAsync($$"""{"type":"smartCardTransmit","requestId":2,"sessionId":"{{id}}","apdu":[0,164,4,0]}""", AppPage);
         Assert.Equal("""{"type":"smartCardTransmitted","requestId":2,"bytes":[144,0]}""", Posted()[^1]);
         Assert.Equal(new byte[] { 0, 164, 4, 0 }, Assert.Single(card!.Sent));
 
-        await router.HandleMessageAsync($$"""{"type":"smartCardEndSession","requestId":3,"sessionId":"{{id}}"}""");
+        await router.HandleMessageAsync($$"""{"type":"smartCardEndSession","requestId":3,"sessionId":"{{id}}"}""", AppPage);
         Assert.Equal("smartCardSessionEnded", (string?)Last()["type"]);
         Assert.Equal(1, card.Disposals);
         Assert.Equal(0, router.OpenSmartCardSessionCount);
@@ -37,7 +37,7 @@ public class SmartCardTests
     [InlineData("""{"type":"smartCardTransmit","requestId":4,"sessionId":"gone","apdu":[0]}""", "not found")]
     public async Task RequestWithoutReaderSessionOrApduFails(string json, string reason)
     {
-        await TestRouter.Create(_page, new FakeNativeServices()).HandleMessageAsync(json);
+        await TestRouter.Create(_page, new FakeNativeServices()).HandleMessageAsync(json, AppPage);
         var reply = JsonNode.Parse(Assert.Single(Posted()))!;
         Assert.Equal("smartCardRequestFailed", (string?)reply["type"]);
         Assert.Equal(4, (int)reply["requestId"]!);
@@ -48,7 +48,7 @@ public class SmartCardTests
     public async Task EndingUnknownSessionStillAnswersEnded()
     {
         await TestRouter.Create(_page, new FakeNativeServices())
-            .HandleMessageAsync("""{"type":"smartCardEndSession","requestId":5,"sessionId":"gone"}""");
+            .HandleMessageAsync("""{"type":"smartCardEndSession","requestId":5,"sessionId":"gone"}""", AppPage);
         Assert.Equal("""{"type":"smartCardSessionEnded","requestId":5,"sessionId":"gone"}""", Assert.Single(Posted()));
     }
 

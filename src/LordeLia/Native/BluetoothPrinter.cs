@@ -247,7 +247,7 @@ public static class BluetoothPrinter
     {
         var address = ValidatePrintRequest(mac, bytes);
 
-        var device = await radio.FindClassicDeviceAsync(address)
+        using var device = await radio.FindClassicDeviceAsync(address)
             ?? throw new InvalidOperationException($"Bluetooth printer {mac} is not paired with this PC — pair it under Settings → Bluetooth, then try again");
 
         var services = await device.GetSerialPortServicesAsync();
@@ -539,7 +539,7 @@ public static class BluetoothPrinter
         Task<ILowEnergyDevice?> FindLowEnergyDeviceAsync(ulong address);
     }
 
-    internal interface IClassicBluetoothDevice
+    internal interface IClassicBluetoothDevice : IDisposable
     {
         Task<IReadOnlyList<ISerialPortService>> GetSerialPortServicesAsync();
     }
@@ -597,6 +597,9 @@ public static class BluetoothPrinter
                     continue;
                 }
 
+                // The service is opened only to read the device's name and address, so it is
+                // released on every path once this iteration ends.
+                using var openedService = service;
                 if (service?.Device == null)
                 {
                     continue;
@@ -706,6 +709,11 @@ public static class BluetoothPrinter
             }
 
             return services;
+        }
+
+        public void Dispose()
+        {
+            _device.Dispose();
         }
     }
 

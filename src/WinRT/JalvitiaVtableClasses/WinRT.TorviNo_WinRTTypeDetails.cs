@@ -9,7 +9,8 @@ namespace WinRT.JalvitiaVtableClasses
     {
         /// <summary>
         /// Lists the COM interfaces the App object exposes to native callers, each IID paired with
-        /// its vtable, so WinRT can call the application overrides and XAML metadata lookup.
+        /// its vtable, so WinRT can call the application overrides, the XAML metadata lookup and the
+        /// component connector that wires App markup.
         /// </summary>
         public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
         {
@@ -26,6 +27,11 @@ namespace WinRT.JalvitiaVtableClasses
                 {
                     IID = global::ABI.Microsoft.UI.Xaml.Markup.IXamlMetadataProviderMethods.IID,
                     Vtable = global::ABI.Microsoft.UI.Xaml.Markup.IXamlMetadataProviderMethods.AbiToProjectionVftablePtr
+                },
+                new()
+                {
+                    IID = global::ABI.Microsoft.UI.Xaml.Markup.IComponentConnectorMethods.IID,
+                    Vtable = global::ABI.Microsoft.UI.Xaml.Markup.IComponentConnectorMethods.AbiToProjectionVftablePtr
                 },
             ];
         }
