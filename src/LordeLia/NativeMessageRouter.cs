@@ -184,9 +184,8 @@ internal sealed class NativeMessageRouter
                     });
                     break;
                 case "externalWeb":
-                    // Only accepted from the app's own origin.
+                    // The origin gate above already limits this to the app's own pages.
                     if (_externalWeb is { } externalWeb
-                        && ExternalWebSession.SameOrigin(_options.AppOrigin, sourceUrl)
                         && root.TryGetProperty("payload", out var payloadEl)
                         && payloadEl.ValueKind == JsonValueKind.String
                         && payloadEl.GetString() is { Length: <= 20000 } payload)
