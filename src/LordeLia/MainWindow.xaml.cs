@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
 using WinRT.Interop;
@@ -13,8 +14,6 @@ namespace LordeLia;
 [WinRT.WinRTExposedType(typeof(WinRT.JalvitiaVtableClasses.LordeLia_MainWindowWinRTTypeDetails))]
 public sealed partial class MainWindow : Window
 {
-    private const string SplashIconPathData = "M350 100H650V350H900V650H650V900H350V650H100V350H350Z";
-
     private bool _splashDismissed;
     private readonly PendingNotificationPathState _pendingNotificationPathState;
     private readonly NotificationNavigator _navigator;
@@ -30,7 +29,7 @@ public sealed partial class MainWindow : Window
             url => WebView.CoreWebView2?.Navigate(url),
             null);
         InitializeComponent();
-        Title = "Jalvitia Medical Practice Management";
+        Title = AppConfig.WindowTitle;
         InitializeSplash();
         MaximizeOnStartup();
         NetworkInformation.NetworkStatusChanged += OnNetworkStatusChanged;
@@ -48,17 +47,15 @@ public sealed partial class MainWindow : Window
 
     private void InitializeSplash()
     {
-        var (r, g, b) = BrandColor.Parse("#386FA4");
+        var (r, g, b) = BrandColor.Parse(AppConfig.BrandColor);
         Splash.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, r, g, b));
-        SplashWordmark.Text = "Jalvitia";
+        SplashWordmark.Text = AppConfig.BrandName;
 
-        var pathData = SplashIconPathData;
-        if (!string.IsNullOrEmpty(pathData))
+        if (!string.IsNullOrEmpty(AppConfig.BrandIconData))
         {
-            SplashIcon.Data = (Microsoft.UI.Xaml.Media.Geometry)
-                Microsoft.UI.Xaml.Markup.XamlBindingHelper.ConvertValue(
-                    typeof(Microsoft.UI.Xaml.Media.Geometry),
-                    pathData);
+            SplashIcon.Data = (Geometry)XamlBindingHelper.ConvertValue(
+                typeof(Geometry),
+                AppConfig.BrandIconData);
         }
         else
         {
@@ -78,16 +75,14 @@ public sealed partial class MainWindow : Window
 
     private async Task InitializeAsync()
     {
-        var app = "https://app.jalvitia.example";
-        var options = new CoreWebView2EnvironmentOptions();
-        var env = await CoreWebView2Environment.CreateWithOptionsAsync(null, null, options);
+        var env = await CoreWebView2Environment.CreateWithOptionsAsync(null, null, new CoreWebView2EnvironmentOptions());
         await WebView.EnsureCoreWebView2Async(env);
         var core = WebView.CoreWebView2;
-        core.Settings.UserAgent = core.Settings.UserAgent + " Electron/jalvitia-windows-1.0";
+        core.Settings.UserAgent = core.Settings.UserAgent + " Electron/" + AppConfig.UserAgentSuffix;
 
         // Created only after EnsureCoreWebView2Async, so the bridge always sees an initialized
         // CoreWebView2.
-        _bridge = new NativeMessageHandler(WebView, _pendingNotificationPathState, app);
+        _bridge = new NativeMessageHandler(WebView, _pendingNotificationPathState, AppConfig.AppUrl);
         await _bridge.AttachAsync();
 
         WebView.NavigationCompleted += async (_, args) =>
@@ -100,7 +95,7 @@ public sealed partial class MainWindow : Window
             if (restoreNotifications)
                 await _bridge!.RefreshWnsChannelAsync();
         };
-        _navigator.Start(app);
+        _navigator.Start(AppConfig.AppUrl);
 
         core.Settings.AreDevToolsEnabled = true;
         core.Settings.AreDefaultContextMenusEnabled = true;

@@ -42,7 +42,7 @@ namespace LordeLia
       _smartCardTimer.Tick += async (_, _) => await _smartCards.PollAsync();
       _externalWeb = new ExternalWebHost(
         webView,
-        "com.jalvitia.windows.external",
+        AppConfig.ExternalWebCallbackScheme,
         AppConfig.ExternalWebFixedCallbackUrls,
         _appOrigin,
         allowFileUploads: false);
@@ -80,38 +80,7 @@ namespace LordeLia
       // registered before the first page loads to appear in it.
       await _webView.EnsureCoreWebView2Async();
       await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-        """
-        (function () {
-          if (window.electron) return;
-          const post = (type, args) => {
-            try {
-              window.chrome.webview.postMessage(JSON.stringify(
-                Object.assign({ type }, args || {})
-              ));
-            } catch (e) {
-              console.error('window.electron.' + type + ' failed', e);
-            }
-          };
-          window.electron = {
-            badgeCounter: (args) => post('badgeCounter', args),
-            clearPushNotifications: () => post('clearPushNotifications'),
-            findPrinters: () => post('findPrinters'),
-            findBluetoothPrintersForPicker: () =>
-              post('findBluetoothPrintersForPicker'),
-            getNativeVesion: () => post('getNativeVesion'),
-            identify: (metadata) => post('identify', { metadata }),
-            print: (bytes, printer) => post('print', { bytes, printer }),
-            requestPushNotificationsPermission: () =>
-              post('requestPushNotificationsPermission'),
-            smartCardBeginSession: (args) =>
-              post('smartCardBeginSession', args),
-            smartCardEndSession: (args) =>
-              post('smartCardEndSession', args),
-            smartCardTransmit: (args) =>
-              post('smartCardTransmit', args),
-          };
-        })();
-        """);
+        NativeMessageRouter.BootstrapScript);
       await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
         ExternalWebSession.BuildBootstrapScript(_appOrigin));
       // The device bootstrap is injected only when a device session exists to answer its messages.
