@@ -188,7 +188,7 @@ internal sealed class NativeMessageRouter
                     if (_externalWeb is { } externalWeb
                         && root.TryGetProperty("payload", out var payloadEl)
                         && payloadEl.ValueKind == JsonValueKind.String
-                        && payloadEl.GetString() is { Length: <= 20000 } payload)
+                        && payloadEl.GetString() is { Length: <= ExternalWebSession.MaximumMessageLength } payload)
                     {
                         await externalWeb.HandleMessageAsync(payload);
                     }
@@ -333,7 +333,7 @@ internal sealed class NativeMessageRouter
     {
         try
         {
-            var printers = LordeLia.Native.ThermalPrinter.EnumerateUsbPrinters(_usbPrinters);
+            var printers = ThermalPrinter.EnumerateUsbPrinters(_usbPrinters);
             await SendAsync(new { type = "findPrinters", printers });
         }
         catch (Exception exception)

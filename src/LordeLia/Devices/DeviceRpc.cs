@@ -29,7 +29,7 @@ internal sealed partial class DeviceRpc : IDisposable
         // echoes requestId and sessionId.
         var response = new JsonObject
         {
-            ["type"] = "device.result", ["version"] = 1,
+            ["type"] = "device.result", ["version"] = ProtocolVersion,
             ["requestId"] = requestId, ["sessionId"] = sessionId,
         };
         try
@@ -37,7 +37,7 @@ internal sealed partial class DeviceRpc : IDisposable
             // An absent timeoutMs means the 120000 ms maximum, while a present one must be an
             // integer from 1 to 120000.
             if (NodeString(envelope["type"]) != "device.request" ||
-                !TryInteger(envelope["version"], out var version) || version != 1 ||
+                !TryInteger(envelope["version"], out var version) || version != ProtocolVersion ||
                 envelope["method"] is not JsonValue methodNode || !methodNode.TryGetValue<string>(out method) || string.IsNullOrEmpty(method) ||
                 envelope["params"] is not JsonObject typedParameters ||
                 envelope["timeoutMs"] is not null && (!TryInteger(envelope["timeoutMs"], out var timeout) || timeout is < 1 or > MaximumRequestTimeoutMilliseconds))

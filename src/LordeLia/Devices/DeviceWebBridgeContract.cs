@@ -27,7 +27,7 @@ internal static class DeviceWebBridgeContract
               if (previous && typeof previous.close === 'function') previous.close()
               var port = Object.freeze({
                 postMessage: function (payload) {
-                  if (closed || typeof payload !== 'string' || payload.length > 65536) return
+                  if (closed || typeof payload !== 'string' || payload.length > {{DeviceRpc.MaximumPayloadBytes}}) return
                   try { window.chrome.webview.postMessage(payload) } catch (error) {}
                 },
                 addEventListener: function (type, listener) {
