@@ -189,7 +189,7 @@ internal sealed class ExternalWebSession
     {
         var callbacks = new JsonArray(
             _fixedCallbackUrls.OrderBy(value => value, StringComparer.Ordinal)
-                .Select(value => (JsonNode)JsonValue.Create(value)!)
+                .Select(value => JsonValue.Create(value)!)
                 .ToArray());
 
         var response = new JsonObject
