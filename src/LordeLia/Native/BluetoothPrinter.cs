@@ -161,8 +161,6 @@ public static class BluetoothPrinter
     }
 
     /// <summary>
-    /// POS-PICKER BLE HALF.
-    ///
     /// Lists paired Bluetooth LE devices that advertise a printer GATT service
     /// (<see cref="BLE_PRINTER_SERVICE_HINTS"/>) or carry a printer-shaped name. Each
     /// entry is {name, mac: "XX:XX:XX:XX:XX:XX", transport: "BLE"} with mac taken
