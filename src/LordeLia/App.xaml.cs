@@ -10,7 +10,6 @@ public partial class App : Application
 {
     // One key for every process, so the first one to register it owns the window.
     private const string InstanceKey = "main";
-    private const string LaunchArgumentPrefix = "--notification-path=";
     private MainWindow? _window;
 
     public App()
@@ -99,7 +98,7 @@ public partial class App : Application
     /// </summary>
     private static string? PathFromCommandLine(string? commandLine)
     {
-        var start = commandLine?.IndexOf(LaunchArgumentPrefix, StringComparison.Ordinal) ?? -1;
+        var start = commandLine?.IndexOf(NotificationLaunchPath.ArgumentPrefix, StringComparison.Ordinal) ?? -1;
         return start < 0 ? null : NotificationLaunchPath.FromLaunchArguments(commandLine![start..]);
     }
 }

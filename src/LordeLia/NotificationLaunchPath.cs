@@ -29,7 +29,7 @@ internal static class AppConfig
 
 public static class NotificationLaunchPath
 {
-    private const string ArgumentPrefix = "--notification-path=";
+    internal const string ArgumentPrefix = "--notification-path=";
 
     /// <summary>
     /// Only an argument of the form "--notification-path=/inbox" yields a path. Anything else, or
